@@ -184,7 +184,7 @@ namespace ArcadeHelperMod
             // First attempt. ObjectDB_Awake_BeltPatch retries after the object database loads.
             InitBeltFoodSlotFix();
 
-            Logger.LogInfo("Arcade Helper v2.7.5 successfully loaded!");
+            Logger.LogInfo($"Arcade Helper v{ModVersion} successfully loaded!");
         }
 
         /// <summary>
