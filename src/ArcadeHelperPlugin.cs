@@ -1289,6 +1289,7 @@ namespace ArcadeHelperMod
             public Vector3 center;
             public string tag;
             public Texture2D icon;
+            public string status;
             public float distSq;
         }
         private static readonly List<PortalRenderItem> s_portalRenderItems = new List<PortalRenderItem>();
@@ -1421,11 +1422,20 @@ namespace ArcadeHelperMod
 
                 Texture2D icon = showIcons ? GetTraderIcon(rawTag) : null;
 
+                // A tagged portal with no pair, or whose pair is not loaded yet, says so under its tag.
+                string status = null;
+                if (ShowPortalStatus != null && ShowPortalStatus.Value)
+                {
+                    if (!portal.HaveTarget()) status = Loc.T("PortalUnconnected");
+                    else if (!Traverse.Create(portal).Method("TargetFound").GetValue<bool>()) status = Loc.T("PortalSearching");
+                }
+
                 s_portalRenderItems.Add(new PortalRenderItem
                 {
                     center = portalCenter,
                     tag = rawTag,
                     icon = icon,
+                    status = status,
                     distSq = distSq
                 });
             }
@@ -1488,9 +1498,10 @@ namespace ArcadeHelperMod
                 if (alpha <= 0.05f) continue;
 
                 bool hasIconTex = (item.icon != null);
+                string label = item.status != null ? item.tag + "\n" + item.status : item.tag;
 
                 // Calculate text size
-                Vector2 textSize = s_portalStyle.CalcSize(new GUIContent(item.tag));
+                Vector2 textSize = s_portalStyle.CalcSize(new GUIContent(label));
                 
                 // Total stack height (icon, a 4 px gap, then text) is used to centre the
                 // icon-and-text stack vertically on the anchor.
@@ -1521,6 +1532,9 @@ namespace ArcadeHelperMod
                     sy_center += iconPx + 4;
                 }
 
+                // With ShowPortalTagWithIcon off, a label with an icon draws the icon alone.
+                if (hasIconTex && ShowPortalTagWithIcon != null && !ShowPortalTagWithIcon.Value) continue;
+
                 // 2. Draw Text Tag
                 float boxW = Mathf.Max(textSize.x + 40, 80f);
                 float boxH = textSize.y + 14f;
@@ -1533,11 +1547,11 @@ namespace ArcadeHelperMod
                 s_portalShadowStyle.normal.textColor = new Color(0f, 0f, 0f, alpha * 0.95f);
 
                 // Draw black drop shadow
-                GUI.Label(new Rect(x + 1.5f, y + 1.5f, boxW, boxH), item.tag, s_portalShadowStyle);
+                GUI.Label(new Rect(x + 1.5f, y + 1.5f, boxW, boxH), label, s_portalShadowStyle);
 
                 // Draw main tag text
                 s_portalStyle.normal.textColor = outlineCol;
-                GUI.Label(new Rect(x, y, boxW, boxH), item.tag, s_portalStyle);
+                GUI.Label(new Rect(x, y, boxW, boxH), label, s_portalStyle);
             }
         }
 

@@ -33,6 +33,7 @@ namespace ArcadeHelper.Tests
             foreach (var entry in Plugin.Config.Entries) entry.BoxedValue = entry.DefaultValue;
             ArcadeHelperMod.ArcadeHelperPlugin.ClearAllWaypoints();
             Pins.Clear();
+            ZDO.s_all.Clear();
             Minimap.instance.SetMapMode(Minimap.MapMode.Small);
             Shown.Clear();
             World.Player.m_health = 100f;
