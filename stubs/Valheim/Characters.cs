@@ -90,7 +90,7 @@ public class Player : Humanoid
             && Vector3.Distance(hit.point, transform.position) <= m_maxInteractDistance ? hit.collider.gameObject : null;
     }
 
-    /// <summary>Leaves a tombstone with the inventory and a death pin where the player died.</summary>
+    /// <summary>Leaves a tombstone with the inventory and, for the local player, a death pin where it died.</summary>
     protected override void OnDeath()
     {
         if (m_inventory.NrOfItems() > 0)
@@ -101,7 +101,7 @@ public class Player : Humanoid
             grave.AddComponent<Container>().GetInventory().MoveAll(m_inventory);
             grave.AddComponent<TombStone>();
         }
-        if (Minimap.instance != null) Minimap.instance.AddPin(transform.position, Minimap.PinType.Death, "", true, false);
+        if (this == m_localPlayer && Minimap.instance != null) Minimap.instance.AddPin(transform.position, Minimap.PinType.Death, "", true, false);
     }
 }
 
