@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's input, screen, cursor and saved preferences. The host or a test
-// sets the input for the next frame (PressKey, ClickMouse, SetAxis, mousePosition); a frame's
-// presses and axes are cleared when EngineLoop.Step ends, held keys stay until released.
+// sets the input for the next frame (PressKey, ClickMouse, SetAxis, mousePosition); they are
+// cleared when EngineLoop.Step ends, except the mouse position.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -16,7 +16,6 @@ namespace UnityEngine
     public static class Input
     {
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<int> s_mouseDown = new HashSet<int>();
         private static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
 
@@ -24,18 +23,11 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; set; }
 
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetMouseButtonDown(int button) => s_mouseDown.Contains(button);
         public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out float v) ? v : 0f;
 
-        /// <summary>Stand-in only: the key goes down in the next frame and stays held.</summary>
-        public static void PressKey(KeyCode key)
-        {
-            s_down.Add(key);
-            s_held.Add(key);
-        }
-
-        public static void ReleaseKey(KeyCode key) { s_held.Remove(key); }
+        /// <summary>Stand-in only: the key goes down in the next frame.</summary>
+        public static void PressKey(KeyCode key) { s_down.Add(key); }
 
         /// <summary>Stand-in only: the button goes down at this screen point in the next frame.</summary>
         public static void ClickMouse(int button, Vector3 position)

@@ -50,7 +50,6 @@ public class Humanoid : Character
     {
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility) m_utilityItem = item;
         else m_rightItem = item;
-        item.m_equipped = true;
         return true;
     }
 }
@@ -209,7 +208,6 @@ public class ItemDrop : MonoBehaviour
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-        public bool m_equipped;
     }
 }
 

@@ -49,11 +49,10 @@ namespace ArcadeHelper.Tests
             Assert.Equal("Wegpunkt", Loc.T("Waypoint"));
 
             PlayerPrefs.DeleteKey("language");
+            // Any other language gets English.
+            Localization.instance.m_language = "Français";
+            Assert.Equal("Waypoint", Loc.T("Waypoint"));
             Localization.instance.m_language = "English";
-            Assert.Equal("Waypoint", Loc.T("Waypoint"));
-            // An unknown language falls back to English.
-            ArcadeHelperPlugin.ModLanguage.Value = "Klingon";
-            Assert.Equal("Waypoint", Loc.T("Waypoint"));
         }
 
         [Fact]

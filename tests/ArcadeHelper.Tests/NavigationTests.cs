@@ -21,7 +21,6 @@ namespace ArcadeHelper.Tests
         {
             Input.PressKey(key);
             EngineLoop.Step();
-            Input.ReleaseKey(key);
         }
 
         private static string HudText() => GUI.Drawn.Last(d => d.Kind == "Label").Text;

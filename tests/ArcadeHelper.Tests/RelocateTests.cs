@@ -30,7 +30,6 @@ namespace ArcadeHelper.Tests
             if (mouse >= 0) Input.ClickMouse(mouse, Input.mousePosition);
             if (scroll != 0f) Input.SetAxis("Mouse ScrollWheel", scroll);
             EngineLoop.Step();
-            Input.ReleaseKey(key);
         }
 
         private PrivateArea Ward(Vector3 position, float radius)
