@@ -13,16 +13,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
 
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = new Version(Version);
-        }
+        public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -75,7 +68,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             if (m_entries.TryGetValue((section, key), out ConfigEntryBase existing)) return (ConfigEntry<T>)existing;
-            var entry = new ConfigEntry<T>(section, key, defaultValue, configDescription ?? new ConfigDescription(""));
+            var entry = new ConfigEntry<T>(defaultValue, configDescription ?? new ConfigDescription(""));
             m_entries[(section, key)] = entry;
             return entry;
         }
@@ -88,16 +81,12 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(string section, string key, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(object defaultValue, ConfigDescription description)
         {
-            Section = section;
-            Key = key;
             DefaultValue = defaultValue;
             Description = description;
         }
 
-        public string Section { get; }
-        public string Key { get; }
         public object DefaultValue { get; }
         public ConfigDescription Description { get; }
         public abstract object BoxedValue { get; set; }
@@ -107,8 +96,8 @@ namespace BepInEx.Configuration
     {
         private T m_value;
 
-        public ConfigEntry(string section, string key, T defaultValue, ConfigDescription description)
-            : base(section, key, defaultValue, description)
+        public ConfigEntry(T defaultValue, ConfigDescription description)
+            : base(defaultValue, description)
         {
             Value = defaultValue;
         }

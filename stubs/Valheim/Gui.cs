@@ -16,8 +16,6 @@ public class Minimap : MonoBehaviour
         public string m_name;
         public PinType m_type;
         public Vector3 m_pos;
-        public bool m_save;
-        public bool m_checked;
     }
 
     public static Minimap instance;
@@ -46,7 +44,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked };
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name };
         m_pins.Add(pin);
         return pin;
     }
@@ -110,8 +108,6 @@ public class UserInfo
 public class Chat : MonoBehaviour
 {
     public static Chat instance;
-    /// <summary>Stand-in only: what the chat window received.</summary>
-    public readonly List<string> m_received = new List<string>();
     public bool m_dialogVisible;
     public bool m_focused;
 
@@ -128,10 +124,8 @@ public class Chat : MonoBehaviour
         OnNewChatMessage(p.gameObject, p.GetPlayerID(), position, Talker.Type.Ping, new UserInfo { Name = p.name }, "");
     }
 
-    public void OnNewChatMessage(GameObject go, long senderID, Vector3 pos, Talker.Type type, UserInfo sender, string text)
-    {
-        m_received.Add($"{type} {sender?.Name}: {text} {pos}");
-    }
+    // The game shows the message in its chat window or the ping on the map; neither is part of this stand-in.
+    public void OnNewChatMessage(GameObject go, long senderID, Vector3 pos, Talker.Type type, UserInfo sender, string text) { }
 }
 
 public class Hud : MonoBehaviour
