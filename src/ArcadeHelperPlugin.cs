@@ -1111,8 +1111,8 @@ namespace ArcadeHelperMod
 
 
         /// <summary>
-        /// Any one of three signals counts as the large map being open: IsOpen, a map mode other
-        /// than Small, or the large root being active in the hierarchy.
+        /// Any one of three signals counts as the large map being open: IsOpen, the Large map mode,
+        /// or the large root being active in the hierarchy.
         /// </summary>
         private static bool IsMapOpen()
         {
@@ -1120,7 +1120,7 @@ namespace ArcadeHelperMod
             if (Minimap.IsOpen()) return true;
             if (Minimap.instance != null)
             {
-                if (Minimap.instance.m_mode != Minimap.MapMode.Small) return true;
+                if (Minimap.instance.m_mode == Minimap.MapMode.Large) return true;
                 if (Minimap.instance.m_largeRoot != null && Minimap.instance.m_largeRoot.activeInHierarchy) return true;
             }
             return false;

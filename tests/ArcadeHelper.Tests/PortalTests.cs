@@ -40,6 +40,11 @@ namespace ArcadeHelper.Tests
             Run(0.1f);
             Assert.Empty(Labels());
             Assert.Contains(GUI.Drawn, d => d.Kind == "Texture");
+
+            // A world without a map keeps the map mode None: labels still show.
+            Minimap.instance.SetMapMode(Minimap.MapMode.None);
+            Run(0.1f);
+            Assert.Contains(GUI.Drawn, d => d.Kind == "Texture");
         }
 
         [Fact]
