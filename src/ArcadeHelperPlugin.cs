@@ -834,7 +834,7 @@ namespace ArcadeHelperMod
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.Center,
                     $"<color=#00FFFF>{Loc.T("NavigatingTo")}</color>\n" +
                     $"<b>{name}</b> <color=#FFE066>({Mathf.RoundToInt(dist)}m)</color>\n" +
-                    $"<size=14><color=#AAAAAA>{Loc.T("StopHint")}</size></color>");
+                    $"<size=14><color=#AAAAAA>{Loc.T("StopHint")}</color></size>");
             }
         }
 
@@ -1342,7 +1342,7 @@ namespace ArcadeHelperMod
             Color col = PortalNameColor != null ? PortalNameColor.Value : new Color(1f, 0.8f, 0.2f, 1f);
             int fontSize = PortalFontSize != null ? PortalFontSize.Value : 18;
             bool showIcons = ShowTraderPortalIcons != null ? ShowTraderPortalIcons.Value : true;
-            float iconPx = PortalIconSize != null ? PortalIconSize.Value : 38f;
+            float iconPx = PortalIconSize != null ? PortalIconSize.Value : 40f;
 
             Camera cam = Camera.main;
             if (cam == null) return;

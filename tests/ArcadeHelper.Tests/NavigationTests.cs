@@ -39,7 +39,8 @@ namespace ArcadeHelper.Tests
             Assert.Equal(new Vector3(180f, 3000f, 110f), beacon.Line.GetPosition(1));
             Assert.Equal(BeaconColor.Value, beacon.Light.color);
             Assert.Equal(beacon.GameObject, beacon.Light.gameObject);
-            Assert.StartsWith("<color=#00FFFF>◆ Navigating to:</color>\n<b>Mine</b> <color=#FFE066>(211m)</color>", Shown.Last());
+            Assert.Equal("<color=#00FFFF>◆ Navigating to:</color>\n<b>Mine</b> <color=#FFE066>(211m)</color>\n"
+                + "<size=14><color=#AAAAAA>Press [F3] or click map button to stop.</color></size>", Shown.Last());
 
             // 250 m or more from every pin: the clicked point itself.
             Click(0, ScreenOf(1000f, -400f));
