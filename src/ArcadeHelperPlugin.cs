@@ -830,7 +830,7 @@ namespace ArcadeHelperMod
             if (MessageHud.instance != null)
             {
                 // With no local player the distance falls back to 0.
-                float dist = Vector3.Distance(Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : pos, pos);
+                float dist = Utils.DistanceXZ(Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : pos, pos);
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.Center,
                     $"<color=#00FFFF>{Loc.T("NavigatingTo")}</color>\n" +
                     $"<b>{name}</b> <color=#FFE066>({Mathf.RoundToInt(dist)}m)</color>\n" +
@@ -1047,7 +1047,7 @@ namespace ArcadeHelperMod
                             float minDist = 250f;
                             foreach (var kvp in ActiveBeacons)
                             {
-                                float d = Vector3.Distance(kvp.Value.Position, mouseWorld);
+                                float d = Utils.DistanceXZ(kvp.Value.Position, mouseWorld);
                                 if (d < minDist)
                                 {
                                     minDist = d;
@@ -1556,9 +1556,10 @@ namespace ArcadeHelperMod
         }
 
         /// <summary>
-        /// Removes every beacon within ArrivalDistance (3D, so height counts) and shows a message
-        /// for each. It then draws one line for a single focus beacon. Because this runs from OnGUI
-        /// after ShouldHideWorldGUI, arrival is not checked while the map or any menu is open.
+        /// Removes every beacon within ArrivalDistance (on XZ, as map points have no height) and
+        /// shows a message for each. It then draws one line for a single focus beacon. Because this
+        /// runs from OnGUI after ShouldHideWorldGUI, arrival is not checked while the map or any
+        /// menu is open.
         /// </summary>
         private void DrawNavigationHUD(Vector3 playerPos)
         {
@@ -1569,7 +1570,7 @@ namespace ArcadeHelperMod
             List<string> arrivedIds = null;
             foreach (var kvp in ActiveBeacons)
             {
-                float d = Vector3.Distance(playerPos, kvp.Value.Position);
+                float d = Utils.DistanceXZ(playerPos, kvp.Value.Position);
                 if (d <= arrivalDist)
                 {
                     if (arrivedIds == null) arrivedIds = new List<string>();
@@ -1615,7 +1616,7 @@ namespace ArcadeHelperMod
                 float nearest = float.MaxValue;
                 foreach (var b in ActiveBeacons.Values)
                 {
-                    float d = Vector3.Distance(playerPos, b.Position);
+                    float d = Utils.DistanceXZ(playerPos, b.Position);
                     if (d < nearest)
                     {
                         nearest = d;
@@ -1627,7 +1628,7 @@ namespace ArcadeHelperMod
             if (focus == null) return;
 
             Vector3 wpPos = focus.Position;
-            float dist = Vector3.Distance(playerPos, wpPos);
+            float dist = Utils.DistanceXZ(playerPos, wpPos);
 
             // Direction runs from the camera and is flattened onto XZ, then measured against the
             // flattened camera forward. Positive angles are to the right.
@@ -2276,7 +2277,7 @@ namespace ArcadeHelperMod
                     foreach (var p in pins)
                     {
                         if (p == null) continue;
-                        float dist = Vector3.Distance(p.m_pos, pos);
+                        float dist = Utils.DistanceXZ(p.m_pos, pos);
                         if (dist < minDist)
                         {
                             minDist = dist;

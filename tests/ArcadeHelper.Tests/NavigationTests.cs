@@ -53,6 +53,13 @@ namespace ArcadeHelper.Tests
             Assert.Equal("Boss", ActiveBeacons["local_waypoint"].Name);
             Assert.Single(ActiveBeacons);
             Assert.Single(Object.FindObjectsOfType<LineRenderer>());
+
+            // A map point has no height and a grave's pin keeps its own: the nearest on the map wins.
+            Minimap.instance.AddPin(new Vector3(-200f, 90f, 0f), Minimap.PinType.Death, "Grave", true, false);
+            Minimap.instance.AddPin(new Vector3(-240f, 0f, 0f), Minimap.PinType.Icon0, "Field", true, false);
+            Click(0, ScreenOf(-205f, 0f));
+            Click(0, ScreenOf(-205f, 0f));
+            Assert.Equal("Grave", ActiveBeacons["local_waypoint"].Name);
         }
 
         [Fact]
@@ -91,6 +98,13 @@ namespace ArcadeHelper.Tests
             EngineLoop.Step();
             Assert.Equal("<color=#1AE6FF><size=26><b>▲</b></size></color>  <color=#FFFFFF><b>Camp</b></color>  <color=#FFE066>[197m]</color>  "
                 + "<color=#AAAAAA><size=13>(In Front)</size></color>  <color=#FFD700><size=13>(+1 GPS)</size></color>", HudText());
+
+            // With no own beacon the nearest on the map leads, whatever the heights.
+            ClearAllWaypoints();
+            SetWaypoint(new Vector3(0f, 150f, 100f), "High", "teammate_1");
+            SetWaypoint(new Vector3(0f, 0f, 150f), "Low", "teammate_2");
+            EngineLoop.Step();
+            Assert.Contains("<b>High</b>", HudText());
         }
 
         [Fact]
@@ -113,6 +127,16 @@ namespace ArcadeHelper.Tests
             EngineLoop.Step();
             Assert.Empty(ActiveBeacons);
             Assert.Equal("<color=#00FF99>★ Arrived at destination:</color>\n<b>Camp</b>", Shown.Last());
+
+            // A point picked on the map has no height: on a hill, distance and arrival go by the map.
+            Host.World.Player.transform.position = new Vector3(0f, 40f, 0f);
+            SetWaypoint(new Vector3(0f, 0f, 30f), "Hill");
+            Assert.Contains("(30m)", Shown.Last());
+            EngineLoop.Step();
+            Assert.Contains("[30m]", HudText());
+            Host.World.Player.transform.position = new Vector3(0f, 40f, 20f);
+            EngineLoop.Step();
+            Assert.Empty(ActiveBeacons);
         }
 
         [Fact]
@@ -142,6 +166,10 @@ namespace ArcadeHelper.Tests
             Click(1, ScreenOf(1000f, 300f));
             Assert.Equal(2, ActiveBeacons.Count);
             Click(1, ScreenOf(1100f, 100f));
+            Assert.Equal(new[] { "local_waypoint" }, ActiveBeacons.Keys);
+            // A teammate's ping keeps their height: the beacon nearest on the map goes.
+            SetWaypoint(new Vector3(0f, 150f, 200f), "C", "teammate_6");
+            Click(1, ScreenOf(0f, 210f));
             Assert.Equal(new[] { "local_waypoint" }, ActiveBeacons.Keys);
 
             EngineLoop.Step();
