@@ -116,7 +116,7 @@ namespace ArcadeHelperMod
 
         private readonly Harmony harmony = new Harmony(ModGUID);
 
-        private bool s_beltPatched = false;
+        private bool beltPatched = false;
 
         private void Awake()
         {
@@ -188,13 +188,13 @@ namespace ArcadeHelperMod
         }
 
         /// <summary>
-        /// Patches the belt methods by reflected name. s_beltPatched is set once either target is
+        /// Patches the belt methods by reflected name. beltPatched is set once either target is
         /// patched, which stops repeat calls from patching twice. If neither is found, the next
         /// ObjectDB.Awake tries again.
         /// </summary>
         private void InitBeltFoodSlotFix()
         {
-            if (s_beltPatched) return;
+            if (beltPatched) return;
             // Turning the option off only prevents patching. The postfixes also check the flag on
             // every call.
             if (EnsureMegingjordFoodSlots != null && !EnsureMegingjordFoodSlots.Value) return;
@@ -213,7 +213,7 @@ namespace ArcadeHelperMod
                         // The postfix is named by string, so renaming Patch_FoodCells_Postfix
                         // makes Patch throw, which is logged below.
                         harmony.Patch(mInfo, postfix: new HarmonyMethod(typeof(ArcadeHelperPlugin), "Patch_FoodCells_Postfix"));
-                        s_beltPatched = true;
+                        beltPatched = true;
                     }
                 }
 
@@ -227,7 +227,7 @@ namespace ArcadeHelperMod
                     if (mInfo != null)
                     {
                         harmony.Patch(mInfo, postfix: new HarmonyMethod(typeof(ArcadeHelperPlugin), "Patch_Implicits_Value_Postfix"));
-                        s_beltPatched = true;
+                        beltPatched = true;
                     }
                 }
             }
@@ -743,9 +743,9 @@ namespace ArcadeHelperMod
                                         name.Contains("bog witch") ||
                                         name.Contains("haldor (") ||
                                         name.Contains("hildir (");
-                        bool isBogBridge = name.Contains("bog witch (");
+                        bool isBogWitch = name.Contains("bog witch (");
 
-                        if (isTrader || isBogBridge)
+                        if (isTrader || isBogWitch)
                         {
                             toRemove.Add(p);
                         }
@@ -1505,14 +1505,14 @@ namespace ArcadeHelperMod
                 
                 // Total stack height (icon, a 4 px gap, then text) is used to centre the
                 // icon-and-text stack vertically on the anchor.
-                float iconH = hasIconTex ? (iconPx + 4 + textSize.y) : textSize.y;
+                float stackHeight = hasIconTex ? (iconPx + 4 + textSize.y) : textSize.y;
                 float iconW = Mathf.Max(textSize.x, hasIconTex ? iconPx : 0);
 
                 float sx = screenPos.x;
                 // Screen space has y growing upward and GUI space has it growing downward, hence
                 // the flip.
                 float sy_bottom = Screen.height - screenPos.y;
-                float sy_center = sy_bottom - iconH / 2;
+                float sy_center = sy_bottom - stackHeight / 2;
 
                 // 1. Draw Icon (if applicable)
                 if (hasIconTex)
@@ -1542,7 +1542,7 @@ namespace ArcadeHelperMod
                 float x = sx - boxW / 2;
                 float y = sy_center;
 
-                Color outlineCol = new Color(col.r, col.g, col.b, col.a * alpha);
+                Color textCol = new Color(col.r, col.g, col.b, col.a * alpha);
                 // The shadow is drawn first, offset by 1.5 px, so the coloured text covers it.
                 s_portalShadowStyle.normal.textColor = new Color(0f, 0f, 0f, alpha * 0.95f);
 
@@ -1550,7 +1550,7 @@ namespace ArcadeHelperMod
                 GUI.Label(new Rect(x + 1.5f, y + 1.5f, boxW, boxH), label, s_portalShadowStyle);
 
                 // Draw main tag text
-                s_portalStyle.normal.textColor = outlineCol;
+                s_portalStyle.normal.textColor = textCol;
                 GUI.Label(new Rect(x, y, boxW, boxH), label, s_portalStyle);
             }
         }
@@ -1607,9 +1607,9 @@ namespace ArcadeHelperMod
             {
                 focus = own;
             }
-            else if (ActiveBeacons.TryGetValue("local_ping", out var loc))
+            else if (ActiveBeacons.TryGetValue("local_ping", out var ping))
             {
-                focus = loc;
+                focus = ping;
             }
             else
             {
@@ -1965,22 +1965,20 @@ namespace ArcadeHelperMod
                             hit.ApplyModifier(0f);
                             if (attacker != null)
                             {
-                                // The AI woken and retargeted here belongs to the damaged tamed
-                                // creature, not the attacker, so the victim turns on whoever hit
-                                // it.
-                                BaseAI attAI = __instance.GetBaseAI();
-                                if (attAI != null)
+                                // The damaged tamed creature is woken and turns on whoever hit it.
+                                BaseAI tamedAI = __instance.GetBaseAI();
+                                if (tamedAI != null)
                                 {
-                                    var attMa = attAI as MonsterAI;
-                                    if (attMa != null && attMa.IsSleeping())
+                                    var tamedMa = tamedAI as MonsterAI;
+                                    if (tamedMa != null && tamedMa.IsSleeping())
                                     {
-                                        try { Traverse.Create(attMa).Method("Wakeup").GetValue(); } catch { }
+                                        try { Traverse.Create(tamedMa).Method("Wakeup").GetValue(); } catch { }
                                     }
 
-                                    attAI.Alert();
-                                    if (attMa != null)
+                                    tamedAI.Alert();
+                                    if (tamedMa != null)
                                     {
-                                        try { Traverse.Create(attMa).Method("SetTarget", new object[] { attacker }).GetValue(); } catch { }
+                                        try { Traverse.Create(tamedMa).Method("SetTarget", new object[] { attacker }).GetValue(); } catch { }
                                     }
                                 }
                                 AlertNearbyTamedGuardians(attacker, __instance.transform.position, 40f);
