@@ -722,7 +722,7 @@ namespace ArcadeHelperMod
         /// Returns the number removed.
         /// </summary>
         public static int CleanTraderPins()
-       {
+        {
             int count = 0;
             if (Minimap.instance == null) return count;
 
@@ -1506,7 +1506,6 @@ namespace ArcadeHelperMod
                 // Total stack height (icon, a 4 px gap, then text) is used to centre the
                 // icon-and-text stack vertically on the anchor.
                 float stackHeight = hasIconTex ? (iconPx + 4 + textSize.y) : textSize.y;
-                float iconW = Mathf.Max(textSize.x, hasIconTex ? iconPx : 0);
 
                 float sx = screenPos.x;
                 // Screen space has y growing upward and GUI space has it growing downward, hence
@@ -2158,7 +2157,7 @@ namespace ArcadeHelperMod
                     foreach (var p in pins)
                     {
                         if (p == null) continue;
-                        if (p.m_type == Minimap.PinType.Death || p.m_type == Minimap.PinType.Death)
+                        if (p.m_type == Minimap.PinType.Death)
                         {
                             deathPins.Add(p);
                         }
